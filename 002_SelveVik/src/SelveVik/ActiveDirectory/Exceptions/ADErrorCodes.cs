@@ -1,0 +1,11 @@
+namespace SelveVik.ActiveDirectory.Exceptions
+{
+    /// <summary>
+    /// Reasons carried by HubADException.
+    /// </summary>
+    public enum ADErrorCodes
+    {
+        UsernameOrPasswordIncorrect,
+        PasswordComplexityError
+    }
+}
