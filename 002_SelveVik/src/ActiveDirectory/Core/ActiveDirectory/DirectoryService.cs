@@ -993,10 +993,6 @@ namespace ActiveDirectory.Core.ActiveDirectory
 
         #region Parse From LDAP Attribute Entries
 
-        /// <summary>
-        /// SamAccountName is filled from distinguishedName, so for groups it always equals
-        /// DistinguishedName.
-        /// </summary>
         private DirectoryGroup ParseGroupEntry(LdapForNet.LdapEntry ldapEntry)
         {
             var objectGuid = ldapEntry.DirectoryAttributes.Contains("objectGUID") ? ldapEntry.DirectoryAttributes["objectGUID"].GetValues<byte[]>() : null;
@@ -1004,7 +1000,7 @@ namespace ActiveDirectory.Core.ActiveDirectory
             var group = new DirectoryGroup()
             {
                 Id = this.ConvertADIDToGuid(objectGuid?.FirstOrDefault()),
-                SamAccountName = ldapEntry.DirectoryAttributes.Contains("distinguishedName") ? ldapEntry.DirectoryAttributes["distinguishedName"]?.GetValue<string>() : null,
+                SamAccountName = ldapEntry.DirectoryAttributes.Contains("sAMAccountName") ? ldapEntry.DirectoryAttributes["sAMAccountName"]?.GetValue<string>() : null,
                 Name = ldapEntry.DirectoryAttributes.Contains("name") ? ldapEntry.DirectoryAttributes["name"]?.GetValue<string>() : null,
                 UserPrincipalName = ldapEntry.DirectoryAttributes.Contains("userprincipalname") ? ldapEntry.DirectoryAttributes["userprincipalname"]?.GetValue<string>() : null,
                 DistinguishedName = ldapEntry.DirectoryAttributes.Contains("distinguishedName") ? ldapEntry.DirectoryAttributes["distinguishedName"]?.GetValue<string>() : null,

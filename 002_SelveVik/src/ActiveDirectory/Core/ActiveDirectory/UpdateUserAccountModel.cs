@@ -17,5 +17,12 @@ namespace ActiveDirectory.Core.ActiveDirectory
         public bool? UnlockAccount { get; set; }
         public bool? Locked { get; set; }
         public DateTime? PasswordExpirationDate { get; set; }
+        public string Username { get; set; }
+        public IDirectoryOrganizationUnit DirectoryOrganizationUnit { get; set; }
+        public string Department { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Email { get; set; }
+        public string PhoneNumber { get; set; }
     }
 }

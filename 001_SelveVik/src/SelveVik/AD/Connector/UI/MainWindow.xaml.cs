@@ -1,5 +1,6 @@
 using SelveVik.AD.Connector.UI.Helpers;
 using SelveVik.AD.Connector.UI.ViewModels;
+using SelveVik.AD.Connector.UI.Views;
 using HandyControl.Controls;
 using log4net;
 using System;
@@ -59,6 +60,25 @@ namespace SelveVik.AD.Connector.UI
         private void btnAbout_Click(object sender, RoutedEventArgs e)
         {
             AboutDrawer.IsOpen = true;
+        }
+
+        /// <summary>
+        /// Shows a new view of the selected tab: Dashboard, Setup or Proxy, in that order.
+        /// </summary>
+        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            switch (NavTab.SelectedIndex)
+            {
+                case 0:
+                    contentPresenter.Content = new Dashboard();
+                    break;
+                case 1:
+                    contentPresenter.Content = new Setup();
+                    break;
+                case 2:
+                    contentPresenter.Content = new Proxy();
+                    break;
+            }
         }
 
         /// <summary>

@@ -1,0 +1,89 @@
+// Stands in for LdapForNet: the enums that the directory library names, nested in Native.
+namespace LdapForNet.Native
+{
+    public static class Native
+    {
+        /// <summary>
+        /// LDAP result codes (RFC 4511), and the client-side codes that a failed connection or bind
+        /// reports.
+        /// </summary>
+        public enum ResultCode
+        {
+            Success = 0,
+            OperationsError = 1,
+            ProtocolError = 2,
+            TimeLimitExceeded = 3,
+            SizeLimitExceeded = 4,
+            CompareFalse = 5,
+            CompareTrue = 6,
+            AuthMethodNotSupported = 7,
+            StrongerAuthRequired = 8,
+            Referral = 10,
+            AdminLimitExceeded = 11,
+            UnavailableCriticalExtension = 12,
+            ConfidentialityRequired = 13,
+            SaslBindInProgress = 14,
+            NoSuchAttribute = 16,
+            UndefinedAttributeType = 17,
+            InappropriateMatching = 18,
+            ConstraintViolation = 19,
+            AttributeOrValueExists = 20,
+            InvalidAttributeSyntax = 21,
+            NoSuchObject = 32,
+            AliasProblem = 33,
+            InvalidDNSyntax = 34,
+            AliasDereferencingProblem = 36,
+            InappropriateAuthentication = 48,
+            InvalidCredentials = 49,
+            InsufficientAccessRights = 50,
+            Busy = 51,
+            Unavailable = 52,
+            UnwillingToPerform = 53,
+            LoopDetect = 54,
+            NamingViolation = 64,
+            ObjectClassViolation = 65,
+            NotAllowedOnNonLeaf = 66,
+            NotAllowedOnRDN = 67,
+            EntryAlreadyExists = 68,
+            ObjectClassModsProhibited = 69,
+            AffectsMultipleDSAs = 71,
+            Other = 80,
+            ServerDown = 81,
+            LocalError = 82,
+            Timeout = 85,
+            FilterError = 87,
+            ConnectError = 91,
+            NotSupported = 92
+        }
+
+        public enum LdapSchema
+        {
+            LDAP,
+            LDAPS
+        }
+
+        public enum LdapAuthType
+        {
+            Negotiate,
+            Simple
+        }
+
+        public enum LdapSearchScope
+        {
+            LDAP_SCOPE_BASE = 0,
+            LDAP_SCOPE_SUBTREE = 2
+        }
+
+        public enum LdapModOperation
+        {
+            LDAP_MOD_ADD = 0,
+            LDAP_MOD_DELETE = 1,
+            LDAP_MOD_REPLACE = 2
+        }
+
+        public enum LdapVersion
+        {
+            LDAP_VERSION3 = 3
+        }
+    }
+}
