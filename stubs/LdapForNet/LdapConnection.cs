@@ -54,36 +54,30 @@ namespace LdapForNet
         /// </summary>
         public async Task BindAsync(LdapAuthType authType, LdapCredential credential)
         {
-            NetworkCredential networkCredential = null;
             if (authType == LdapAuthType.Simple)
             {
                 this._connection.AuthType = Protocols.AuthType.Basic;
-                networkCredential = new NetworkCredential(credential.UserName, credential.Password);
-            }
-            else
-            {
-                this._connection.AuthType = Protocols.AuthType.Negotiate;
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                {
-                    networkCredential = new NetworkCredential(credential.UserName, credential.Password, credential.Realm);
-                }
-                else
-                {
-                    await KerberosLock.WaitAsync();
-                    try
-                    {
-                        await GetKerberosTicketAsync(credential);
-                        await this.BindAsync(networkCredential);
-                    }
-                    finally
-                    {
-                        KerberosLock.Release();
-                    }
-                    return;
-                }
+                await this.BindAsync(new NetworkCredential(credential.UserName, credential.Password));
+                return;
             }
 
-            await this.BindAsync(networkCredential);
+            this._connection.AuthType = Protocols.AuthType.Negotiate;
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                await this.BindAsync(new NetworkCredential(credential.UserName, credential.Password, credential.Realm));
+                return;
+            }
+
+            await KerberosLock.WaitAsync();
+            try
+            {
+                await GetKerberosTicketAsync(credential);
+                await this.BindAsync(null);
+            }
+            finally
+            {
+                KerberosLock.Release();
+            }
         }
 
         private Task BindAsync(NetworkCredential networkCredential)
@@ -117,8 +111,7 @@ namespace LdapForNet
                     return new DirectoryResponse { ResultCode = (ResultCode)response.ResultCode };
                 }
 
-                var pageSize = request.Controls.OfType<PageResultRequestControl>().FirstOrDefault()?.PageSize;
-                var pageControl = pageSize.HasValue ? new Protocols.PageResultRequestControl(pageSize.Value) : null;
+                var pageControl = request.Controls.OfType<PageResultRequestControl>().Select(_ => new Protocols.PageResultRequestControl(_.PageSize)).FirstOrDefault();
                 if (pageControl != null)
                 {
                     protocolsRequest.Controls.Add(pageControl);
@@ -189,9 +182,9 @@ namespace LdapForNet
             {
                 return await Task.Run(call, token);
             }
-            catch (Exception e) when (LdapException.From(e) != null)
+            catch (Exception e) when (LdapException.From(e) is LdapException ldapException)
             {
-                throw LdapException.From(e);
+                throw ldapException;
             }
         }
 
