@@ -188,7 +188,12 @@ namespace HandyControl.Controls
 
         public static MessageBoxResult Info(string message, string caption)
         {
-            return System.Windows.MessageBox.Show(message, caption, MessageBoxButton.YesNo, MessageBoxImage.Information);
+            return System.Windows.MessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        public static MessageBoxResult Show(string message, string caption, MessageBoxButton button, MessageBoxImage icon)
+        {
+            return System.Windows.MessageBox.Show(message, caption, button, icon);
         }
 
         public static MessageBoxResult Success(string message, string caption)

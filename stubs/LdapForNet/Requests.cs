@@ -62,8 +62,9 @@ namespace LdapForNet
     }
 
     /// <summary>
-    /// Adds the entry with its attributes; a null value is left out, since LDAP has no null
-    /// values, and an attribute left with no value is not sent.
+    /// Adds the entry with its attributes. The values go to the server as a null-ended list, so a
+    /// null value ends an attribute's values there, and the server refuses an attribute left with
+    /// none.
     /// </summary>
     public class AddRequest : DirectoryRequest
     {
@@ -77,9 +78,7 @@ namespace LdapForNet
         internal override Protocols.DirectoryRequest ToProtocolsRequest()
         {
             var attributes = this._entry.Attributes
-                .Select(_ => (_.Key, Values: _.Value.Where(value => value != null).ToArray<object>()))
-                .Where(_ => _.Values.Length > 0)
-                .Select(_ => new Protocols.DirectoryAttribute(_.Key, _.Values));
+                .Select(_ => new Protocols.DirectoryAttribute(_.Key, _.Value.TakeWhile(value => value != null).ToArray<object>()));
             return new Protocols.AddRequest(this._entry.Dn, attributes.ToArray());
         }
     }

@@ -38,6 +38,17 @@ namespace Security.Tests
         }
 
         [Fact]
+        public async Task FallsBackToASimpleBindOnlyWithCredentialsOverLdaps()
+        {
+            var validator = new OnPremiseConnectionValidator();
+            var administratorDn = "CN=Administrator,CN=Users," + Container;
+
+            await Assert.ThrowsAsync<DirectoryException>(() => validator.ValidateOnPremiseADAsync(Server, Domain, Port));
+            await Assert.ThrowsAsync<DirectoryException>(() => validator.ValidateOnPremiseADAsync(Server, Domain, Port, administratorDn, Password));
+            Assert.Equal("Simple", (await validator.ValidateOnPremiseADAsync(Server, Domain, 636, administratorDn, Password)).BindType);
+        }
+
+        [Fact]
         public async Task ASearchFailureRaisesTheServersResultCode()
         {
             var exception = await Assert.ThrowsAsync<DirectoryException>(() => Service().GetUsersAsync(null, "OU=Missing," + Container));
@@ -229,6 +240,10 @@ namespace Security.Tests
 
             configuration.Password = "wrong";
             Assert.False(await service.CreateOrUpdateLDAPConnection(configuration));
+
+            var unreachable = Configuration();
+            unreachable.Port = 1;
+            Assert.True(await new ActiveDirectory.Core.ActiveDirectory.DirectoryService(unreachable).CreateOrUpdateLDAPConnection(Configuration()));
         }
 
         /// <summary>

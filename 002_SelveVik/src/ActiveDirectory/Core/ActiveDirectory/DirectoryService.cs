@@ -520,12 +520,13 @@ namespace ActiveDirectory.Core.ActiveDirectory
 
                 try
                 {
-                    // Negotiate is tried first. If it throws for any reason, the same credentials
-                    // are retried with a simple bind, and only a failure of that second bind
-                    // reaches the caller.
+                    // Negotiate is tried first. If it throws for any reason on a secure
+                    // connection, the same credentials are retried with a simple bind, and only a
+                    // failure of that second bind reaches the caller. On plain LDAP the simple
+                    // bind would send the password as it is, so the Negotiate failure is raised.
                     await newConnection.BindAsync(LdapAuthType.Negotiate, cred);
                 }
-                catch (Exception)
+                catch (Exception) when (isSecure)
                 {
                     await newConnection.BindAsync(LdapAuthType.Simple, cred);
                 }
@@ -630,6 +631,12 @@ namespace ActiveDirectory.Core.ActiveDirectory
                         { "mail", new List<string>{ directoryUser.Email } }
                     }
                 };
+                // LDAP has no null values, so a field left empty, such as the phone number or
+                // email, is not sent.
+                foreach (var name in ldapEntryAdd.Attributes.Where(_ => _.Value.Contains(null)).Select(_ => _.Key).ToList())
+                {
+                    ldapEntryAdd.Attributes.Remove(name);
+                }
 
                 // create user account
                 await ldapConnection.SendRequestAsync(new AddRequest(ldapEntryAdd), cancellationToken);
@@ -800,10 +807,9 @@ namespace ActiveDirectory.Core.ActiveDirectory
         }
 
         /// <summary>
-        /// The same member value is sent to each group in turn. An LDAP error on one group, such as
-        /// a value that is already present, is ignored so the remaining groups are still tried. Any
-        /// other exception ends the loop and propagates. An empty DN or an empty group list throws
-        /// before connecting.
+        /// The same member value is sent to each group in turn. A group that already holds the
+        /// member is skipped so the remaining groups are still tried. Any other error ends the loop
+        /// and propagates. An empty DN or an empty group list throws before connecting.
         /// </summary>
         public async Task AddUserToGroupsAsync(string userIdOrUserDn, IEnumerable<string> groupDns, CancellationToken cancellationToken = default)
         {
@@ -829,7 +835,7 @@ namespace ActiveDirectory.Core.ActiveDirectory
                     {
                         await ldapConnection.SendRequestAsync(new ModifyRequest(groupDn, modify), cancellationToken);
                     }
-                    catch (LdapForNet.LdapException lfe)
+                    catch (LdapForNet.LdapException lfe) when (lfe.ResultCode == ResultCode.EntryAlreadyExists || lfe.ResultCode == ResultCode.AttributeOrValueExists)
                     {
                     }
                 }
@@ -910,7 +916,7 @@ namespace ActiveDirectory.Core.ActiveDirectory
             try
             {
                 var cred = new LdapCredential { UserName = directoryConfiguration.Username, Password = directoryConfiguration.Password };
-                bool isSecure = _configuration.UseSSL || _configuration.Port == 636 || _configuration.Port == 3269;
+                bool isSecure = directoryConfiguration.UseSSL || directoryConfiguration.Port == 636 || directoryConfiguration.Port == 3269;
                 if (ldapConnectionPool.TryGetValue(directoryConfiguration.Id, out var existingConnection))
                 {
                     try
@@ -926,12 +932,15 @@ namespace ActiveDirectory.Core.ActiveDirectory
                 }
 
 
-                ldapConnectionPool.TryRemove(this._configuration.Id, out var connection);
+                if (ldapConnectionPool.TryRemove(directoryConfiguration.Id, out var connection))
+                {
+                    connection.Item2?.Dispose();
+                }
 
                 var newConnection = new LdapConnection();
-                newConnection.Connect(this._configuration.Server, this._configuration.Port, isSecure ? LdapSchema.LDAPS : LdapSchema.LDAP, LdapVersion.LDAP_VERSION3);
+                newConnection.Connect(directoryConfiguration.Server, directoryConfiguration.Port, isSecure ? LdapSchema.LDAPS : LdapSchema.LDAP, LdapVersion.LDAP_VERSION3);
                 await newConnection.BindAsync(LdapAuthType.Negotiate, cred);
-                ldapConnectionPool.TryAdd(this._configuration.Id, (isSecure, newConnection));
+                ldapConnectionPool.TryAdd(directoryConfiguration.Id, (isSecure, newConnection));
 
                 return true;
             }

@@ -22,7 +22,8 @@ namespace SelveVik.ActiveDirectory.Implementations
             try
             {
                 // Ports 636 and 3269 force a secure connection even when useSSL is false.
-                connection.Connect(server, port, useSSL || port == 636 || port == 3269 ? Native.LdapSchema.LDAPS : Native.LdapSchema.LDAP);
+                var isSecure = useSSL || port == 636 || port == 3269;
+                connection.Connect(server, port, isSecure ? Native.LdapSchema.LDAPS : Native.LdapSchema.LDAP);
 
                 var cred = new LdapCredential
                 {
@@ -37,11 +38,13 @@ namespace SelveVik.ActiveDirectory.Implementations
                 try
                 {
                     // Negotiate is tried first; any failure, not only rejected credentials, falls
-                    // back to a simple bind with the same credentials.
+                    // back to a simple bind with the same credentials, but only over a secure
+                    // connection and with a username and password, since a simple bind sends the
+                    // password as it is and one without a password is anonymous.
                     await connection.BindAsync(Native.LdapAuthType.Negotiate, cred);
                     connectionInfo.BindType = "Negotiate";
                 }
-                catch (Exception)
+                catch (Exception) when (isSecure && !string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
                 {
                     // If this bind also fails its exception leaves the method, so the result is
                     // never returned unverified.
@@ -84,9 +87,9 @@ namespace SelveVik.ActiveDirectory.Implementations
             }
             catch (LdapException ex)
             {
-                // Library errors are turned into DirectoryException carrying the result code;
-                // other exceptions pass through unchanged.
-                throw new DirectoryException(ex.ResultCode);
+                // Library errors are turned into DirectoryException carrying the result code and
+                // the library's message; other exceptions pass through unchanged.
+                throw new DirectoryException(ex.ResultCode, ex.Message);
             }
             catch (Exception)
             {

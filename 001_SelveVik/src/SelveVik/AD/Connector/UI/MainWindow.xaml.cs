@@ -142,7 +142,7 @@ namespace SelveVik.AD.Connector.UI
                 (bool updateAvailable, string latestVersion) = await HttpClientHelper.IsUpdateAvailableAsync();
                 if (updateAvailable)
                 {
-                    if (MessageBox.Info($"New AD Connector version {latestVersion} is available. Would you like to update?", $"Update Available {latestVersion}") == MessageBoxResult.Yes)
+                    if (MessageBox.Show($"New AD Connector version {latestVersion} is available. Would you like to update?", $"Update Available {latestVersion}", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                     {
                         // Raising the click event reuses the same launch path and error messages
                         // as a manual update check.

@@ -137,6 +137,9 @@ namespace SelveVik.AD.Connector.UI.Views
                 // The pause keeps the error on screen before the finally block clears the message.
                 await Task.Delay(5000);
                 log.Error($"Error while refreshing the service. Reason:{ex.Message}");
+
+                // the monitor was stopped above, so it is started again to keep tracking the hub
+                _viewModel.StartMonitor();
             }
             finally
             {

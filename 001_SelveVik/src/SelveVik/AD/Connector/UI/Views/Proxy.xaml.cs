@@ -77,10 +77,16 @@ namespace SelveVik.AD.Connector.UI.Views
 
                     await Task.Delay(300);
                     _viewModel.HubConnection.HubAddress = dialog.ResponseText;
-                    isValid = await HttpClientHelper.ValidateProxy(_viewModel.HubConnection);
-                    // The entered address is cleared before saving, so only the proxy is saved and
-                    // the stored hub address stays empty.
-                    _viewModel.HubConnection.HubAddress = string.Empty;
+                    try
+                    {
+                        isValid = await HttpClientHelper.ValidateProxy(_viewModel.HubConnection);
+                    }
+                    finally
+                    {
+                        // The entered address is cleared before saving, even when the check
+                        // fails, so only the proxy is saved and the stored hub address stays empty.
+                        _viewModel.HubConnection.HubAddress = string.Empty;
+                    }
                 }
                 else
                 {

@@ -101,8 +101,8 @@ namespace SelveVik.AD.Connector.UI.Views
 
                 await Task.Run(() => ServiceHelper.RestartService(serviceName));
 
-                // If the service is not running after the restart, nothing is reported and the
-                // finally block only clears the overlay.
+                // If the service is not running after the restart, the user is told so; the
+                // settings stay saved.
                 if (ServiceHelper.IsServiceRunning(serviceName))
                 {
                     _viewModel.WorkInProgressMessage = "Verifying with GateKeeper Hub...";
@@ -110,8 +110,9 @@ namespace SelveVik.AD.Connector.UI.Views
 
                     bool connected = false;
                     // With counter running 1 to 4 and stopping at 5, this makes four attempts
-                    // about one second apart. An exception in an attempt skips its delay and moves
-                    // straight to the next attempt.
+                    // about one second apart. An exception in an attempt, also one from updating
+                    // the hub, counts as not connected, skips its delay and moves straight to the
+                    // next attempt.
                     for (int counter = 1; counter != 5; counter++)
                     {
                         try
@@ -129,7 +130,11 @@ namespace SelveVik.AD.Connector.UI.Views
 
                             await Task.Delay(1000);
                         }
-                        catch (Exception) { }
+                        catch (Exception ex)
+                        {
+                            connected = false;
+                            log.Error($"Error while verifying the connection with the hub. Reason:{ex.Message}");
+                        }
                     }
 
                     if (!connected)
@@ -148,6 +153,10 @@ namespace SelveVik.AD.Connector.UI.Views
                     _viewModel.WorkInProgressMessage = string.Empty;
 
                     HandyControl.Controls.MessageBox.Success("Successfully connected to Hub.", "Hub Connection Success");
+                }
+                else
+                {
+                    HandyControl.Controls.MessageBox.Error("The settings were saved, but the AD Connector service is not running. Please start it and try again.", "AD Connector Error");
                 }
             }
             catch (DirectoryException ex)
