@@ -902,8 +902,7 @@ namespace ActiveDirectory.Core.ActiveDirectory
         public async Task<string> LDAPHeartBeat()
         {
             var ldapConnection = await GetLdapConnection();
-            var whoAmI = await ldapConnection.WhoAmI();
-            return whoAmI;
+            return await ldapConnection.WhoAmI();
         }
 
         /// <summary>
@@ -1280,9 +1279,9 @@ namespace ActiveDirectory.Core.ActiveDirectory
 
             try
             {
-                long didNotExpire = 8388608;
+                long passwordExpired = 8388608;
 
-                if (Convert.ToBoolean(val & didNotExpire))
+                if (Convert.ToBoolean(val & passwordExpired))
                 {
                     isExpired = true;
                 }
@@ -1352,9 +1351,9 @@ namespace ActiveDirectory.Core.ActiveDirectory
 
             try
             {
-                long cantChange = 16;
+                long lockout = 16;
 
-                if (Convert.ToBoolean(val & cantChange))
+                if (Convert.ToBoolean(val & lockout))
                 {
                     isAccountLocked = true;
                 }
@@ -1376,9 +1375,9 @@ namespace ActiveDirectory.Core.ActiveDirectory
 
             try
             {
-                long cantChange = 32;
+                long notRequired = 32;
 
-                if (Convert.ToBoolean(val & cantChange))
+                if (Convert.ToBoolean(val & notRequired))
                 {
                     passwordNotRequired = true;
                 }
