@@ -72,14 +72,14 @@ namespace SelveVik.AD.Connector.UI.Views
                 // int.Parse throws on an empty or non-numeric port; the outer catch turns that
                 // into a "Connection Error" box. The bind runs on a worker thread so the UI keeps
                 // updating.
-                var ldapIsValid = await Task.Run(() => new OnPremiseConnectionValidator().ValidateOnPremiseADAsync(_viewModel.HubConnection.LdapServer, _viewModel.HubConnection.LdapDomain, int.Parse(_viewModel.HubConnection.LdapPort), _viewModel.HubConnection.LdapUsername, _viewModel.HubConnection.LdapPassword, _viewModel.HubConnection.LdapUseSSL));
-                if (!ldapIsValid.IsConnected)
+                var directoryDomain = await Task.Run(() => new OnPremiseConnectionValidator().ValidateOnPremiseADAsync(_viewModel.HubConnection.LdapServer, _viewModel.HubConnection.LdapDomain, int.Parse(_viewModel.HubConnection.LdapPort), _viewModel.HubConnection.LdapUsername, _viewModel.HubConnection.LdapPassword, _viewModel.HubConnection.LdapUseSSL));
+                if (!directoryDomain.IsConnected)
                 {
                     HandyControl.Controls.MessageBox.Error("Failed to validate Active Directory Connection.", "Active Directory Connection Error");
                     return;
                 }
 
-                string binding = ldapIsValid.BindType;
+                string binding = directoryDomain.BindType;
                 _viewModel.WorkInProgressMessage = $"Binding {binding} passed";
                 await Task.Delay(1000);
 
@@ -87,9 +87,9 @@ namespace SelveVik.AD.Connector.UI.Views
 
                 // The domain and DNS host name always come from the bind result, while a container
                 // the user typed is kept and only an empty one is filled in.
-                _viewModel.HubConnection.LdapDomain = ldapIsValid.Domain;
-                _viewModel.HubConnection.LdapContainer = string.IsNullOrEmpty(_viewModel.HubConnection.LdapContainer) ? ldapIsValid.Container : _viewModel.HubConnection.LdapContainer;
-                _viewModel.HubConnection.LdapDnsHostName = ldapIsValid.DnsHostName;
+                _viewModel.HubConnection.LdapDomain = directoryDomain.Domain;
+                _viewModel.HubConnection.LdapContainer = string.IsNullOrEmpty(_viewModel.HubConnection.LdapContainer) ? directoryDomain.Container : _viewModel.HubConnection.LdapContainer;
+                _viewModel.HubConnection.LdapDnsHostName = directoryDomain.DnsHostName;
 
                 // Settings are written before the restart so that the restarted service reads the
                 // new values.
@@ -267,13 +267,13 @@ namespace SelveVik.AD.Connector.UI.Views
         {
             var element = e.Source as HandyControl.Controls.TextBox;
             var result = await _validator.ValidateAsync(_viewModel.HubConnection);
-            var valdationResult = result.Errors.FirstOrDefault(x => x.PropertyName == element.Name);
-            if (valdationResult != null && !string.IsNullOrEmpty(valdationResult.ErrorMessage))
+            var error = result.Errors.FirstOrDefault(x => x.PropertyName == element.Name);
+            if (error != null && !string.IsNullOrEmpty(error.ErrorMessage))
             {
                 this.ApplyStyle(element);
 
                 element.IsError = true;
-                element.ErrorStr = valdationResult.ErrorMessage;
+                element.ErrorStr = error.ErrorMessage;
             }
             else
             {
@@ -292,13 +292,13 @@ namespace SelveVik.AD.Connector.UI.Views
         {
             var element = e.Source as HandyControl.Controls.PasswordBox;
             var result = await _validator.ValidateAsync(_viewModel.HubConnection);
-            var valdationResult = result.Errors.FirstOrDefault(x => x.PropertyName == element.Name);
-            if (valdationResult != null && !string.IsNullOrEmpty(valdationResult.ErrorMessage))
+            var error = result.Errors.FirstOrDefault(x => x.PropertyName == element.Name);
+            if (error != null && !string.IsNullOrEmpty(error.ErrorMessage))
             {
                 this.ApplyStyle(element);
 
                 element.IsError = true;
-                element.ErrorStr = valdationResult.ErrorMessage;
+                element.ErrorStr = error.ErrorMessage;
             }
             else
             {
