@@ -25,8 +25,7 @@ namespace SelveVik.AD.Shared
 
                     var deriveBytes = new PasswordDeriveBytes(pass, salt, _hash, _iterations);
 
-                    var keBytes = deriveBytes.GetBytes(256 / 8);
-                    csp.Key = keBytes;
+                    csp.Key = deriveBytes.GetBytes(256 / 8);
 
                     var sha1 = new SHA1Managed();
                     csp.IV = sha1.ComputeHash(Encoding.UTF8.GetBytes(_vector)).Take(16).ToArray();
